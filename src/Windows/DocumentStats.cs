@@ -1,5 +1,4 @@
 using System.Windows;
-using MarkdownMonster.AddIns;
 using Westwind.Utilities;
 
 namespace MarkdownMonster.Windows;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using FontAwesome6;
+using Markdig;
 using MarkdownMonster.Ai.ChatUi;
 using MarkdownMonster.Utilities;
 using MarkdownMonster.Windows;
@@ -110,6 +112,28 @@ public partial class ChatUiControl : UserControl
         await SendPromptAsync();
     }
 
+    /// <summary>
+    /// Shows the prompt in the page and sends it with its context and the history; then shows the
+    /// answer rendered from Markdown, or the client's error when no answer came back.
+    /// </summary>
+    public async Task SendPromptAsync()
+    {
+        await JsInterop.AddMessage(WebUtility.HtmlEncode(Model.Prompt), false, "_" + DataUtils.GenerateUniqueId(8));
+        await JsInterop.SetBusy(true);
+        Model.IsBusy = true;
+
+        var message = await Model.SendCompletionRequest();
+        if (message != null)
+            await JsInterop.AddMessage(Markdown.ToHtml(message.ResponseMarkdown), true, message.Id);
+        else
+            await JsInterop.AddMessage(WebUtility.HtmlEncode(Model.ChatClient.ErrorMessage), true, "_" + DataUtils.GenerateUniqueId(8));
+
+        if (!string.IsNullOrEmpty(Model.ChatClient.ChatTitle))
+            ParentWindow.Title = Model.ChatClient.ChatTitle;
+
+        Model.IsBusy = false; // also hides the page's busy indicator
+    }
+
 
     private async void ButtonHandleContextFiles_Click(object sender, RoutedEventArgs e)
     {
@@ -124,6 +148,36 @@ public partial class ChatUiControl : UserControl
         });
     }
     
+
+    /// <summary>
+    /// The Context button shows or hides the options. An option button (its Tag names it) adds
+    /// its item, File... one for a file picked in a dialog, and hides the options.
+    /// </summary>
+    private async Task ProcessContextFile(object sender)
+    {
+        var tag = (sender as Button)?.Tag as string;
+        if (tag == null)
+        {
+            Model.AreContextOptionsVisible = !Model.AreContextOptionsVisible;
+            return;
+        }
+
+        var items = Model.ChatClient.ContextItems;
+        if (tag == "ActiveDocument")
+            items.Add(new ContextItem(true));
+        else if (tag == "AllOpenDocuments")
+            items.Add(new ContextItem(false) { IsAllOpenDocuments = true });
+        else if (tag == "Selection")
+            items.Add(new ContextItem(false) { IsSelection = true });
+        else if (tag == "File")
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Title = "Add a File to the Chat Context" };
+            if (dialog.ShowDialog() == true)
+                await ProcessDroppedFiles(new[] { dialog.FileName });
+        }
+
+        Model.AreContextOptionsVisible = false;
+    }
 
     private void ButtonDeleteContextItem_Click(object sender, RoutedEventArgs e)
     {
@@ -142,6 +196,7 @@ public partial class ChatUiControl : UserControl
     {
         Model.NewChat();
         ParentWindow.Title = "Markdown Monster AI Chat";
+        AsyncUtils.FireAndForget(JsInterop.ClearMessages());
 
         // Uses the same "_" plus 8-character id format as ReceivedChatMessage.Id.
         AsyncUtils.FireAndForget(JsInterop.AddMessage(
@@ -265,29 +320,42 @@ public partial class ChatUiControl : UserControl
                     return;
                 }
 
+                // A file:// URL is added like a dropped file.
+                if (url.StartsWith("file://"))
+                {
+                    await ProcessDroppedFiles(new[] { new Uri(url).LocalPath });
+                    return;
+                }
+
                 var contextItem = new ContextItem(false)
                 {
-                    DocumentPath = url,
+                    Filename = url,
                     WebSearchEnabled = url.StartsWith("http://") || url.StartsWith("https://"),
                 };
                 Model.ChatClient.ContextItems.Add(contextItem);
                 return;
             }
 
-            
-            foreach (var file in files)
-            {
-                // If the file is already in the context items then don't add it
-                if (Model.ChatClient.ContextItems.Any(i => i.Filename == file))
-                    continue;
-
-                // FromFile can return null, and such files are skipped.
-                var item = await ContextItem.FromFile(file, false);
-                if (item != null)
-                    Model.ChatClient.ContextItems.Add(item);
-            }
-
+            await ProcessDroppedFiles(files);
         });
+    }
+
+    /// <summary>
+    /// Adds an item for each existing file that isn't in the context items yet.
+    /// </summary>
+    private async Task ProcessDroppedFiles(string[] files)
+    {
+        foreach (var file in files)
+        {
+            // If the file is already in the context items then don't add it
+            if (Model.ChatClient.ContextItems.Any(i => i.Filename == file))
+                continue;
+
+            // FromFile can return null, and such files are skipped.
+            var item = await ContextItem.FromFile(file, false);
+            if (item != null)
+                Model.ChatClient.ContextItems.Add(item);
+        }
     }
 
     /// <summary>

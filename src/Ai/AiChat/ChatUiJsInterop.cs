@@ -36,6 +36,34 @@ namespace MarkdownMonster.Ai.AiChat
 
         #endregion
 
+        #region Calls into the page
+
+        /// <summary>
+        /// Adds a message to the page: the user's prompt, or an assistant answer whose Copy button
+        /// sends <paramref name="id"/> back to CopyAsMarkdownCallback.
+        /// </summary>
+        public Task AddMessage(string html, bool isAssistant, string id)
+        {
+            return InvokeAsync("addMessage", html, isAssistant, id);
+        }
+
+        /// <summary>
+        /// Removes all messages from the page.
+        /// </summary>
+        public Task ClearMessages()
+        {
+            return InvokeAsync("clearMessages");
+        }
+
+        /// <summary>
+        /// Shows or hides the page's busy indicator.
+        /// </summary>
+        public Task SetBusy(bool busy)
+        {
+            return InvokeAsync("setBusy", busy);
+        }
+        #endregion
+
         #region JavaScript Callbacks
 
         /// <summary>

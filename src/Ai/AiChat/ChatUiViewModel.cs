@@ -196,13 +196,13 @@ namespace MarkdownMonster.Ai.AiChat
         public async Task<ReceivedChatMessage> SendCompletionRequest()
         {
             // The prompt is captured and cleared before the await, so the TextBox empties at once
-            // and text typed during streaming belongs to the next request.
+            // and text typed while the request runs belongs to the next request.
             var prompt = this.Prompt;
             this.Prompt = string.Empty; // reset prompt
 
             ChatClient.ErrorMessage = null; // clear error output
 
-            string responseMarkdown = await ChatClient.Complete(prompt, SystemPrompt, stream: true);
+            string responseMarkdown = await ChatClient.Complete(prompt, SystemPrompt, includeHistory: true);
 
             // A null or empty response adds no message and returns null, so there is nothing for
             // the page to copy.

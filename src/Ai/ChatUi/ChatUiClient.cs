@@ -11,8 +11,6 @@ using MarkdownMonster.Annotations;
 using Westwind.AI;
 using Westwind.AI.Chat;
 using Westwind.AI.Configuration;
-using Westwind.AI.Utilities;
-using Westwind.AI.Whisper;
 using Westwind.Utilities;
 using MarkdownMonster.Utilities;
 
@@ -103,8 +101,8 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
 
         var inputText = new StringBuilder(prompt);
 
-        // update existing context items with new content to show
-        // in request inspector window
+        // already-sent items whose text changed (the active document) send the new text along
+        // with the prompt
         var existingItems = ContextItems.Where(ctx => ctx.HasBeenAdded).ToList();
         foreach (var item in existingItems)
         {
@@ -179,6 +177,8 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
                     filesAddOnMessages.Add(aiMessage);
                 }
             }
+            else if (contextItem.WebSearchEnabled)
+                filesAddOnMessages.Add(new OpenAiChatMessage { Text = "Web page to consider: " + contextItem.Filename });
             else if (contextItem.IsImage)
             {
 
@@ -247,7 +247,7 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
 
         var userMessage = new OpenAiChatMessage
         {            
-            Text = prompt,
+            Text = inputText.ToString(),
             role = "user"            
         };
 

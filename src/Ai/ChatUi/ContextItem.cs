@@ -5,6 +5,7 @@ using Westwind.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 
 
 namespace MarkdownMonster.Ai.ChatUi;
@@ -48,6 +49,22 @@ public class ContextItem : INotifyPropertyChanged
     public ContextItem(bool isActiveDocument = false)
     {        
         IsActiveDocument = isActiveDocument;
+    }
+
+    /// <summary>
+    /// An item for an existing file, or null when the file doesn't exist. The tooltip shows the
+    /// full path. An image file's bytes go into BinaryContent: ChatUiClient.Complete sends an image
+    /// item from its bytes.
+    /// </summary>
+    public static async Task<ContextItem> FromFile(string file, bool isActiveDocument)
+    {
+        if (!File.Exists(file))
+            return null;
+
+        var item = new ContextItem(file, isActiveDocument) { ToolTip = Path.GetFullPath(file) };
+        if (item.IsImage)
+            item.BinaryContent = await File.ReadAllBytesAsync(file);
+        return item;
     }
 
     public string Id
@@ -208,6 +225,11 @@ public class ContextItem : INotifyPropertyChanged
         }
     }
 
+
+    /// <summary>
+    /// Marks a dropped http(s) URL, which is sent to the model as a message naming it.
+    /// </summary>
+    public bool WebSearchEnabled { get; set; }
 
     /// <summary>
     /// Transient flag to avoid sending duplicated context items

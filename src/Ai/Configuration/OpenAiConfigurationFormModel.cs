@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MarkdownMonster.AddIns;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;

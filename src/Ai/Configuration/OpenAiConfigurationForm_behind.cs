@@ -2,11 +2,8 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using static MarkdownMonster.Windows.WindowsNotifications;
-using MarkdownMonster.AddIns;
 using MarkdownMonster.Annotations;
-using MarkdownMonster.AutoSave;
 using MarkdownMonster.Configuration;
 using MarkdownMonster.Windows;
 using Westwind.AI.Configuration;
@@ -94,7 +91,7 @@ public partial class OpenAiConfigurationForm : MetroWindow
         }
 
         WindowsNotifications.ShowInAppNotifications("Open AI Configuration",
-            "Configuration Configuration Settings have been saved.");
+            "Configuration Settings have been saved.");
         // The window closes only after a successful write; on a validation or save failure it
         // stays open with the edits intact.
         Close();
@@ -103,6 +100,8 @@ public partial class OpenAiConfigurationForm : MetroWindow
 
     private void ButtonCancelWebLogInfo_Click(object sender, RoutedEventArgs e)
     {
+        // The controls edit the configuration in place, so it is read again from the file.
+        OpenAiAddinConfiguration.Current = null;
         Close();
     }
 

@@ -1188,6 +1188,20 @@ namespace MarkdownMonster.Controls.Workspace
             if (tab != null)
                 _ = ExecuteCloseTabAsync(tab);
         }
+
+        /// <summary>
+        /// Closes a tab: awaits <see cref="ClosingItemCallback"/> when set, then removes the tab
+        /// from the strip unless the callback set Cancel.
+        /// </summary>
+        public async Task ExecuteCloseTabAsync(TabItem tab)
+        {
+            var args = new DocumentTabClosingEventArgs(this, tab);
+            if (ClosingItemCallback != null)
+                await ClosingItemCallback(args);
+
+            if (!args.Cancel)
+                Items.Remove(tab);
+        }
         #endregion
     }
 }
