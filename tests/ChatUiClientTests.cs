@@ -115,6 +115,18 @@ public class ChatUiClientTests : IClassFixture<TestServer>, IDisposable
         Assert.Empty(client.ContextItems);
     }
 
+    [Fact]
+    public async Task Complete_SendsNoSelectionMessage_WhenEditorHasNoSelection()
+    {
+        var client = NewClient();
+        client.ContextItems.Add(new ContextItem(false) { IsSelection = true });
+
+        await client.Complete("Hi");
+
+        Assert.Equal(new[] { "Hi" }, LastChatMessages().Select(m => (string)m["content"]));
+        Assert.Empty(client.ContextItems);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

@@ -40,12 +40,6 @@ public class ChatCompletionsServer : IDisposable
         get { lock (_requestJsons) return _requestJsons.ToList(); }
     }
 
-    /// <summary>The last chat-completions request body received; null before the first.</summary>
-    public string LastRequestJson
-    {
-        get { lock (_requestJsons) return _requestJsons.LastOrDefault(); }
-    }
-
     /// <summary>
     /// Starts listening; requests are answered in the background until Dispose.
     /// </summary>
