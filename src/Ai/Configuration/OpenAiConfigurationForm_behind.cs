@@ -91,7 +91,7 @@ public partial class OpenAiConfigurationForm : MetroWindow
         }
 
         WindowsNotifications.ShowInAppNotifications("Open AI Configuration",
-            "Configuration Settings have been saved.");
+            "Configuration Configuration Settings have been saved.");
         // The window closes only after a successful write; on a validation or save failure it
         // stays open with the edits intact.
         Close();
