@@ -20,6 +20,8 @@ public partial class MainWindow : Window
 {
     private readonly Dictionary<DocumentWorkspace, Window> _floatingWindows = new();
 
+    private bool _isClosed;
+
     public VoiceDictationWinH VoiceDictation { get; } = new VoiceDictationWinH();
 
     public DocumentWorkspaceManager WorkspaceManager { get; }
@@ -42,7 +44,7 @@ public partial class MainWindow : Window
         SetupPane(workspace.PrimaryPane);
 
         TabDragCoordinator = new TabDragCoordinator(WorkspaceManager) { TearOutRequested = TearOutTab };
-        Closed += (s, e) => TabDragCoordinator.DisposeOverlay();
+        Closed += (s, e) => { _isClosed = true; TabDragCoordinator.DisposeOverlay(); };
     }
 
     /// <summary>
@@ -149,6 +151,10 @@ public partial class MainWindow : Window
 
             _floatingWindows.Remove(workspace);
             WorkspaceManager.UnregisterWorkspace(workspace);
+
+            // The chat reads the active document, so one document stays open.
+            if (!_isClosed && WorkspaceManager.TotalTabCount == 0)
+                OpenDocument(null);
         };
 
         window.Show();
