@@ -1,8 +1,6 @@
 using System;
-using System.Media;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace MarkdownMonster.Windows;
@@ -35,19 +33,10 @@ public static class WindowsNotifications
         text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 5) });
         text.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
 
-        var content = new DockPanel();
-        if (icon is ImageSource image)
-        {
-            var iconImage = new Image { Source = image, Width = 24, Margin = new Thickness(12, 12, 0, 12), VerticalAlignment = VerticalAlignment.Top };
-            DockPanel.SetDock(iconImage, Dock.Left);
-            content.Children.Add(iconImage);
-        }
-        content.Children.Add(text);
-
         var window = new Window
         {
             Title = title,
-            Content = content,
+            Content = text,
             Width = 350,
             SizeToContent = SizeToContent.Height,
             WindowStyle = WindowStyle.None,
@@ -70,9 +59,6 @@ public static class WindowsNotifications
             window.Closed += (s, e) => timer.Stop();
             timer.Start();
         }
-
-        if (playSound)
-            SystemSounds.Asterisk.Play();
 
         window.Show();
     }
