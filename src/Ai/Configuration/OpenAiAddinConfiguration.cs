@@ -65,7 +65,7 @@ public class OpenAiAddinConfiguration
 }
 
 /// <summary>
-/// Holds OpenAiAddinConfiguration.AiIcon. The icon is declared outside that class so the serialised
+/// Holds OpenAiAddinConfiguration.AiIcon. The icon is declared outside that class so the serialized
 /// configuration class names no WPF type and loads where WPF doesn't exist, as in the tests.
 /// </summary>
 public static class OpenAiAddinConfigurationIcon
