@@ -145,6 +145,19 @@ public class ChatUiClientTests : IClassFixture<TestServer>, IDisposable
     }
 
     [Fact]
+    public void ContextImages_IsRaisedWhenAReplacedContextItemsCollectionChanges()
+    {
+        var client = NewClient();
+        client.ContextItems = new();
+        var raised = 0;
+        client.PropertyChanged += (s, e) => raised += e.PropertyName == nameof(client.ContextImages) ? 1 : 0;
+
+        client.ContextItems.Add(new ContextItem(false) { BinaryContent = PngBytes });
+
+        Assert.Equal(1, raised);
+    }
+
+    [Fact]
     public async Task Complete_AsksTitleOnFirstPromptOnly_AndAgainAfterClear()
     {
         var client = NewClient();

@@ -152,73 +152,82 @@ namespace MarkdownMonster.Ai.AiImages
         /// </summary>
         public async void CleanupDownloadedImages(ImagePrompt activePrompt = null)
         {
-            // The folder is created first so GetFiles has a directory to enumerate.
-            var imagePath = ImageStoragePath;
-            if (!Directory.Exists(imagePath))
+            try
             {
-                Directory.CreateDirectory(imagePath);
-            }
-
-            var recentImages = OpenAiAddinConfiguration.Current.RecentImagePrompts;
-
-            // First, delete all files that are not in the recent image prompts list
-            var files = Directory.GetFiles(imagePath, "*.png");
-            // A cached file survives only if some history entry's ImageFileName matches its file
-            // name exactly.
-            foreach (var file in files)
-            {
-                var fname = Path.GetFileName(file);
-                var historyItem = recentImages.FirstOrDefault(p => p.ImageFileName == fname);   
-                if (historyItem == null)
+                // The folder is created first so GetFiles has a directory to enumerate.
+                var imagePath = ImageStoragePath;
+                if (!Directory.Exists(imagePath))
                 {
-                    File.Delete(file);
-                    continue;
+                    Directory.CreateDirectory(imagePath);
                 }
-            }
 
-            // Now, before removing prompts from the recent image prompts list
-            // we need to check if any reference images are in use, and if so
-            // remove them before removing the prompt from the recent image prompts list.
-            ReferenceImage.DeleteUnusedFiles(recentImages.Append(activePrompt));
+                var recentImages = OpenAiAddinConfiguration.Current.RecentImagePrompts;
 
-
-            // Next, also remove any prompts in the recent image prompts list
-            // that no longer have a valid file, and if the file is missing
-            // try to re-download it from Image CDN
-            var removePrompts = new List<ImagePrompt>();
-            foreach (var prompt in recentImages)
-            {
-                // An entry with no file name, or with a file missing from the cache, gets a
-                // download attempt. It is removed only if that download fails.
-                if ( string.IsNullOrEmpty(prompt.ImageFileName) || 
-                    (!string.IsNullOrEmpty(prompt.ImageFileName) && !File.Exists(prompt.ImageFilePath)))
-                {      
-                    // download the file to cache
-                    var success =  await prompt.DownloadImageToFile();
-                    if (!success)
+                // First, delete all files that are not in the recent image prompts list
+                var files = Directory.GetFiles(imagePath, "*.png");
+                // A cached file survives only if some history entry's ImageFileName matches its file
+                // name exactly.
+                foreach (var file in files)
+                {
+                    var fname = Path.GetFileName(file);
+                    var historyItem = recentImages.FirstOrDefault(p => p.ImageFileName == fname);   
+                    if (historyItem == null)
                     {
-                        removePrompts.Add(prompt);                        
+                        File.Delete(file);
+                        continue;
                     }
                 }
-            }
 
-            // Remove the prompts that could not be re-downloaded
-            for (var i = removePrompts.Count - 1; i > -1; i--)
+                // Now, before removing prompts from the recent image prompts list
+                // we need to check if any reference images are in use, and if so
+                // remove them before removing the prompt from the recent image prompts list.
+                ReferenceImage.DeleteUnusedFiles(recentImages.Append(activePrompt));
+
+
+                // Next, also remove any prompts in the recent image prompts list
+                // that no longer have a valid file, and if the file is missing
+                // try to re-download it from Image CDN
+                var removePrompts = new List<ImagePrompt>();
+                foreach (var prompt in recentImages)
+                {
+                    // An entry with no file name, or with a file missing from the cache, gets a
+                    // download attempt. It is removed only if that download fails.
+                    if ( string.IsNullOrEmpty(prompt.ImageFileName) || 
+                        (!string.IsNullOrEmpty(prompt.ImageFileName) && !File.Exists(prompt.ImageFilePath)))
+                    {      
+                        // download the file to cache
+                        var success =  await prompt.DownloadImageToFile();
+                        if (!success)
+                        {
+                            removePrompts.Add(prompt);                        
+                        }
+                    }
+                }
+
+                // Remove the prompts that could not be re-downloaded
+                for (var i = removePrompts.Count - 1; i > -1; i--)
+                {
+                    recentImages.Remove(removePrompts[i]);
+                }
+
+                var addinConfig = OpenAiAddinConfiguration.Current;
+                // Trimming keeps the first MaxSavedImageCount entries. With 25 entries and a maximum
+                // of 20, the last 5 are dropped. Their image files were kept by the cleanup above and
+                // are only deleted on a later run.
+                if (addinConfig.RecentImagePrompts.Count > addinConfig.MaxSavedImageCount)
+                {
+                    addinConfig.RecentImagePrompts = new System.Collections.ObjectModel.ObservableCollection<ImagePrompt>(addinConfig.RecentImagePrompts
+                        .Take(addinConfig.MaxSavedImageCount));
+                }
+
+                addinConfig.Write();
+            }
+            catch (Exception ex)
             {
-                recentImages.Remove(removePrompts[i]);
+                // An exception in an async void method would crash the application, so it is
+                // kept as the error message instead.
+                SetError(ex);
             }
-
-            var addinConfig = OpenAiAddinConfiguration.Current;
-            // Trimming keeps the first MaxSavedImageCount entries. With 25 entries and a maximum
-            // of 20, the last 5 are dropped. Their image files were kept by the cleanup above and
-            // are only deleted on a later run.
-            if (addinConfig.RecentImagePrompts.Count > addinConfig.MaxSavedImageCount)
-            {
-                addinConfig.RecentImagePrompts = new System.Collections.ObjectModel.ObservableCollection<ImagePrompt>(addinConfig.RecentImagePrompts
-                    .Take(addinConfig.MaxSavedImageCount));
-            }
-
-            addinConfig.Write();
         }
 
         public async Task<byte[]> DownloadImage(string url)

@@ -45,6 +45,8 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
         {
             if (Equals(value, _contextItems)) return;
             _contextItems = value;
+            if (_contextItems != null)
+                _contextItems.CollectionChanged += (s, e) => OnPropertyChanged(nameof(ContextImages));
             OnPropertyChanged();
             OnPropertyChanged(nameof(ContextItemsFiltered));
             OnPropertyChanged(nameof(ContextImages));

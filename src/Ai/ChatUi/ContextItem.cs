@@ -146,6 +146,7 @@ public class ContextItem : INotifyPropertyChanged
 
             OnPropertyChanged(nameof(IsAllOpenDocuments));
             OnPropertyChanged(nameof(IsActiveDocument));
+            OnPropertyChanged(nameof(DisplayName));
         }
     }
 
@@ -176,6 +177,7 @@ public class ContextItem : INotifyPropertyChanged
             }
             OnPropertyChanged(nameof(IsCurrentDocumentFolder));
             OnPropertyChanged(nameof(IsActiveDocument));
+            OnPropertyChanged(nameof(DisplayName));
         }
     }
 
@@ -187,6 +189,7 @@ public class ContextItem : INotifyPropertyChanged
             if (value == _isSelection) return;
             _isSelection = value;
             OnPropertyChanged(nameof(IsSelection));
+            OnPropertyChanged(nameof(DisplayName));
         }
     }
 
