@@ -488,9 +488,10 @@ public class DocumentWorkspace : ContentControl
         if (element == null)
             return;
 
-        // Use the visual parent first and the logical parent otherwise.
-        var parent = VisualTreeHelper.GetParent(element) as DependencyObject
-                     ?? System.Windows.LogicalTreeHelper.GetParent(element);
+        // Use the logical parent first and the visual parent otherwise: a window's or content
+        // control's content has the template's content presenter as its visual parent.
+        var parent = System.Windows.LogicalTreeHelper.GetParent(element)
+                     ?? VisualTreeHelper.GetParent(element) as DependencyObject;
 
         // Only Panel, ContentControl and Decorator parents are handled. Any other parent is left
         // unchanged.

@@ -210,8 +210,9 @@ public class DocumentWorkspaceManager
                 return pane != activePane;
 
             // Use the logical parent when there is no visual parent, so elements outside the
-            // visual tree can still reach their pane.
-            current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current);
+            // visual tree, such as content elements, can still reach their pane.
+            current = (current is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(current) : null)
+                      ?? LogicalTreeHelper.GetParent(current);
         }
 
         return false;
@@ -239,7 +240,8 @@ public class DocumentWorkspaceManager
                 !ReferenceEquals(pane.SelectedItem, presenterTab))
                 return true;
 
-            current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current);
+            current = (current is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(current) : null)
+                      ?? LogicalTreeHelper.GetParent(current);
         }
 
         return false;
