@@ -44,10 +44,8 @@ public partial class OpenAiConfigurationForm : MetroWindow
 
         // The chat control must stay first and the image control second in WrapperStackPanel,
         // because both are picked by position; any other element there gives null.
-        var wrapper = WrapperStackPanel; 
-
-        ChatConfigurationControl = wrapper.Children[0] as AiConnectionConfigurationControl;
-        ImageConfigurationControl = wrapper.Children[1] as AiConnectionConfigurationControl;
+        ChatConfigurationControl = WrapperStackPanel.Children[0] as AiConnectionConfigurationControl;
+        ImageConfigurationControl = WrapperStackPanel.Children[1] as AiConnectionConfigurationControl;
     }
 
 
@@ -61,7 +59,7 @@ public partial class OpenAiConfigurationForm : MetroWindow
         // the whole configuration off disk.
         if (!ChatConfigurationControl.Model.Validate())
         {
-            errors += "Completion Configuration is invalid.\n" + ChatConfigurationControl.Model.ValidationErrors; ;
+            errors += "Completion Configuration is invalid.\n" + ChatConfigurationControl.Model.ValidationErrors;
         }
 
         if (!ImageConfigurationControl.Model.Validate())
@@ -72,7 +70,7 @@ public partial class OpenAiConfigurationForm : MetroWindow
                 errors += "\n";
             }
 
-            errors += "Image Configuration is invalid.\n" + ImageConfigurationControl.Model.ValidationErrors; ;
+            errors += "Image Configuration is invalid.\n" + ImageConfigurationControl.Model.ValidationErrors;
         }
 
         if (!string.IsNullOrEmpty(errors))
@@ -98,7 +96,7 @@ public partial class OpenAiConfigurationForm : MetroWindow
     }
 
 
-    private void ButtonCancelWebLogInfo_Click(object sender, RoutedEventArgs e)
+    private void ButtonCancel_Click(object sender, RoutedEventArgs e)
     {
         // The controls edit the configuration in place, so it is read again from the file.
         OpenAiAddinConfiguration.Current = null;
