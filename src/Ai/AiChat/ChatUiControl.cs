@@ -282,7 +282,6 @@ public partial class ChatUiControl : UserControl
 
     private void Prompt_PreviewDragOver(object sender, DragEventArgs e)
     {
-        var formats = e.Data.GetFormats();
         if (e.Data.GetDataPresent(DataFormats.FileDrop))
             e.Effects = DragDropEffects.Copy | DragDropEffects.Move;
         else if (e.Data.GetDataPresent(DataFormats.Text))

@@ -128,13 +128,13 @@ namespace MarkdownMonster.Ai.AiChat
                 ErrorMessage = string.Empty;
                 return;
             }
-            var ex1 = ex;
+            var exception = ex;
             // With checkInner the innermost exception's message is used. Either way the message
             // replaces the existing text rather than appending to it.
             if (checkInner)
-                ex1 = ex1.GetBaseException();
+                exception = exception.GetBaseException();
 
-            ErrorMessage  = ex1.Message;
+            ErrorMessage  = exception.Message;
         }
 
         #endregion

@@ -232,8 +232,7 @@ namespace MarkdownMonster.Ai.AiImages
 
         public async Task<byte[]> DownloadImage(string url)
         {
-            var binData = await HttpClientUtils.DownloadBytesAsync(url);
-            return binData;
+            return await HttpClientUtils.DownloadBytesAsync(url);
         }
 
 

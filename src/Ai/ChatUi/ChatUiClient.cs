@@ -260,7 +260,7 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
         if (OnSendingMessages != null)
         {
             // The handler receives a new list without the system message.
-            bool result = await OnSendingMessages(filesAddOnMessages.Where(p=> p.role != "system").ToList());
+            await OnSendingMessages(filesAddOnMessages.Where(p=> p.role != "system").ToList());
         }
         
 
@@ -271,28 +271,27 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
             var summarizer = new OpenAiHttpClient(AiHttpClient.Connection);
             // The title request is started but not awaited, so it runs alongside the main request
             // on its own client instance sharing the connection.
-            var systemPrompt2 = "You are a summarizing editor that creates concise content to create a title string. " +
-                                "Return only the result and remove all punctuation.";
+            var titleSystemPrompt = "You are a summarizing editor that creates concise content to create a title string. " +
+                                    "Return only the result and remove all punctuation.";
             var chatTitlePrompt = $"Summarize the following prompt into a max of 60 characters:\n\n" + prompt;
-            chatTitleTask = summarizer.GetChatAiResponse(chatTitlePrompt, systemPrompt2);
+            chatTitleTask = summarizer.GetChatAiResponse(chatTitlePrompt, titleSystemPrompt);
             
 
         }
 
-        var result2 = await AiHttpClient.GetChatAiResponse(filesAddOnMessages, includeHistory);
+        var result = await AiHttpClient.GetChatAiResponse(filesAddOnMessages, includeHistory);
         // The title is awaited only when the main reply succeeded; on failure ChatTitle keeps its
         // previous value.
-        if (isNewChat && result2 != null)
+        if (isNewChat && result != null)
         {
-            var response = await chatTitleTask;
-            ChatTitle = response;        
+            ChatTitle = await chatTitleTask;
         }
 
         // A null reply carries the client's error message into this client's error state.
-        if (result2 == null)
+        if (result == null)
             SetError(AiHttpClient.ErrorMessage);
 
-        return result2;
+        return result;
     }
 
     public Func<List<OpenAiChatMessage>,Task<bool>> OnSendingMessages { get; set; }
@@ -396,9 +395,9 @@ public class ChatUiClient : GenericAiChatClient, INotifyPropertyChanged
     /// <summary>
     /// Returns false and keeps the current history when the file can't be read or parsed.
     /// </summary>
-    public bool LoadChat(string ofdFileName)
+    public bool LoadChat(string filename)
     {
-        var chatHistory = JsonSerializationUtils.DeserializeFromFile<List<OpenAiChatMessage>>(ofdFileName);
+        var chatHistory = JsonSerializationUtils.DeserializeFromFile<List<OpenAiChatMessage>>(filename);
         if (chatHistory == null)
             return false;
 
