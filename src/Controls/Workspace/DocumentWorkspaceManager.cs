@@ -464,7 +464,7 @@ public class DocumentWorkspaceManager
         // When the closed tab was the active one, the active pane's current selection takes over.
         // That selection may be null.
         if (ReferenceEquals(_activeTab, tab))
-            UpdateActiveTab((ActivePane?.SelectedItem as TabItem));
+            UpdateActiveTab(ActivePane?.SelectedItem as TabItem);
 
         return true;
     }

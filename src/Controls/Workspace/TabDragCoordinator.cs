@@ -227,14 +227,14 @@ public class TabDragCoordinator
         {
             var element = target.ResolveElement?.Invoke();
             if (element == null || !element.IsVisible || !element.IsLoaded) continue;
-            Rect tRect = GetElementScreenRectDip(element);
-            if (tRect.IsEmpty || !tRect.Contains(cursor)) continue;
+            Rect targetRect = GetElementScreenRectDip(element);
+            if (targetRect.IsEmpty || !targetRect.Contains(cursor)) continue;
             // A null CanDrop accepts every tab.
             if (target.CanDrop != null && !target.CanDrop(_draggedTab, cursor)) continue;
 
             _hoveredInAppTarget = target;
             _hoveredInAppScreenDip = cursor;
-            _overlay?.ShowExternalTargetPreview(tRect);
+            _overlay?.ShowExternalTargetPreview(targetRect);
             _overlay?.UpdateBadge(cursor, target.HintText ?? $"Drop into {target.Name}");
             return;
         }
@@ -560,12 +560,12 @@ public class TabDragCoordinator
             // PointToScreen yields device pixels. This element's own source converts them, so 300
             // px at 150% scaling becomes 200 DIP.
             Matrix inverseDpi = source.CompositionTarget.TransformFromDevice;
-            Point containerScreenDipValue = inverseDpi.Transform(topLeftScreenPx);
-            Point containerCoordinateBottomRightDipValue = inverseDpi.Transform(bottomRightScreenPx);
+            Point topLeftDip = inverseDpi.Transform(topLeftScreenPx);
+            Point bottomRightDip = inverseDpi.Transform(bottomRightScreenPx);
 
             // The two-point constructor orders the corners, so a mirrored layout still gives a
             // positive size.
-            return new Rect(containerScreenDipValue, containerCoordinateBottomRightDipValue);
+            return new Rect(topLeftDip, bottomRightDip);
         }
         catch
         {

@@ -242,12 +242,12 @@ public class TabTrapezoid : Decorator
 
         // The right shoulder uses 0.85 of the slope and the left 0.65. The clamp keeps the
         // top-right point from moving left of the top-left.
-        double topRight = Math.Max(shoulder, size.Width - slope * 0.85);
+        double topRightX = Math.Max(shoulder, size.Width - slope * 0.85);
         Point bottomLeft = new(halfPen, bottom);
         Point topLeft = new(shoulder, top);
-        Point topRightPoint = new(topRight, top);
+        Point topRight = new(topRightX, top);
         Point bottomRight = new(Math.Max(halfPen, size.Width - halfPen), bottom);
-        double topMiddleLength = Math.Max(0, topRightPoint.X - topLeft.X);
+        double topMiddleLength = Math.Max(0, topRight.X - topLeft.X);
         double requestedRadius = Math.Min(TopCornerRadius, Math.Min(topMiddleLength / 2.5, (bottom - top) * 0.45));
 
         StreamGeometry geometry = new();
@@ -265,22 +265,22 @@ public class TabTrapezoid : Decorator
                 Point leftStraightEnd = topLeft - leftEdge * leftInset;
                 Point leftCornerEnd = new Point(topLeft.X + requestedRadius, top);
 
-                Vector rightEdge = bottomRight - topRightPoint;
+                Vector rightEdge = bottomRight - topRight;
                 double rightLength = rightEdge.Length;
                 double rightInset = rightLength > 0 ? Math.Min(requestedRadius, rightLength * 0.45) / rightLength : 0;
-                Point rightCornerStart = new Point(topRightPoint.X - requestedRadius, top);
-                Point rightStraightStart = topRightPoint + rightEdge * rightInset;
+                Point rightCornerStart = new Point(topRight.X - requestedRadius, top);
+                Point rightStraightStart = topRight + rightEdge * rightInset;
 
                 context.LineTo(leftStraightEnd, true, false);
                 context.QuadraticBezierTo(topLeft, leftCornerEnd, true, false);
                 context.LineTo(rightCornerStart, true, false);
-                context.QuadraticBezierTo(topRightPoint, rightStraightStart, true, false);
+                context.QuadraticBezierTo(topRight, rightStraightStart, true, false);
                 context.LineTo(bottomRight, true, false);
             }
             else
             {
                 context.LineTo(topLeft, true, false);
-                context.LineTo(topRightPoint, true, false);
+                context.LineTo(topRight, true, false);
                 context.LineTo(bottomRight, true, false);
             }
         }
